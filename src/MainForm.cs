@@ -464,6 +464,8 @@ public class MainForm : Form
         lv.Columns.Add("需要的运行库", 200);
         lv.Columns.Add("来源", 235);
         lvOut = lv;
+        // 列表还没有窗口句柄时，Mono 的 SelectedItems 总是空的，所以自己记住有没有选中
+        bool chosen = false;
         for (int i = 0; i < list.Count; i++)
         {
             ListViewItem item = new ListViewItem(list[i].Tag);
@@ -474,9 +476,9 @@ public class MainForm : Form
             item.SubItems.Add(src);
             item.Tag = list[i];
             lv.Items.Add(item);
-            if (selectedPick != null && selectedPick.Tag == list[i].Tag && selectedPick.Official == list[i].Official) item.Selected = true;
+            if (selectedPick != null && selectedPick.Tag == list[i].Tag && selectedPick.Official == list[i].Official) { item.Selected = true; chosen = true; }
         }
-        if (lv.SelectedItems.Count == 0 && lv.Items.Count > 0) { lv.Items[0].Selected = true; lv.EnsureVisible(0); }
+        if (!chosen && lv.Items.Count > 0) { lv.Items[0].Selected = true; lv.EnsureVisible(0); }
         // 根据内容实际宽度调整各列宽度，避免说明列被截断
         AutoFitColumns(lv);
         dlg.Controls.Add(lv);
@@ -549,7 +551,7 @@ public class MainForm : Form
             catch (Exception ex)
             {
                 Log("运行库安装失败：" + ex.Message);
-                MessageBox.Show(this, "运行库安装失败：" + ex.Message + "\r\n\r\n可以自己打开 https://dotnet.microsoft.com/download/dotnet 下载安装。", "失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                Invoke(new MethodInvoker(delegate { MessageBox.Show(this, "运行库安装失败：" + ex.Message + "\r\n\r\n可以自己打开 https://dotnet.microsoft.com/download/dotnet 下载安装。", "失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }));
             }
             finally { SetBusy(false); }
         });
@@ -886,13 +888,13 @@ public class MainForm : Form
         bool ask = chkLaunch.Checked;
         if (!ask)
         {
-            DialogResult r = MessageBox.Show(this, "安装完成！\r\n\r\n启动器位置：" + exe + (info.Length > 0 ? "\r\n\r\n" + info : "") + "\r\n\r\n现在打开 PCL 吗？", "安装完成", MessageBoxButtons.YesNo, MessageBoxIcon.Information);
+            DialogResult r = (DialogResult)Invoke(new Func<DialogResult>(delegate { return MessageBox.Show(this, "安装完成！\r\n\r\n启动器位置：" + exe + (info.Length > 0 ? "\r\n\r\n" + info : "") + "\r\n\r\n现在打开 PCL 吗？", "安装完成", MessageBoxButtons.YesNo, MessageBoxIcon.Information); }));
             ask = (r == DialogResult.Yes);
         }
         if (ask)
         {
             try { Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = exeDir }); }
-            catch (Exception ex) { MessageBox.Show(this, "启动失败，可以自己到文件夹里双击 PCL.exe：" + ex.Message); }
+            catch (Exception ex) { Invoke(new MethodInvoker(delegate { MessageBox.Show(this, "启动失败，可以自己到文件夹里双击 PCL.exe：" + ex.Message); })); }
         }
     }
 
