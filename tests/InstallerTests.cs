@@ -4,11 +4,14 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using PclInstaller;
 using PclInstaller.Stubs;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 // 每个测试在自己的临时文件夹上起替身服务器（stubs/），注册表和日志也放到临时文件夹
 public class InstallerTests : IDisposable
@@ -200,7 +203,29 @@ public class InstallerTests : IDisposable
         string zip = Core.TempFile(".zip");
         Core.DownloadOfficial(Core.GetOfficialDownloadUrl(sid, author, files[0].Fid), zip, null);
         Assert.Equal(Core.Sha256File(Path.Combine(root, "pan.meloong.com/s/t1/PCL 2.9.zip")), Core.Sha256File(zip));
-        Assert.True(File.Exists(Core.InstallPackage(zip, NewDir(), null)));
+        string exe = Core.InstallPackage(zip, NewDir(), null);
+        Assert.True(File.Exists(exe));
+        // 装完后台线程里的“现在打开 PCL 吗？”要交给界面线程弹出
+        Control.CheckForIllegalCrossThreadCalls = true;
+        using (MainForm f = new MainForm())
+        using (Timer answer = new Timer())
+        {
+            Field<CheckBox>(f, "chkShortcut").Checked = false;
+            f.Show();
+            Exception thrown = null;
+            Thread th = new Thread(delegate()
+            {
+                try { typeof(MainForm).GetMethod("AfterInstall", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { exe }); }
+                catch (TargetInvocationException ex) { thrown = ex.InnerException; }
+            });
+            answer.Interval = 200;
+            answer.Tick += delegate { foreach (Form o in new List<Form>(Application.OpenForms.Cast<Form>())) if (o != f) o.Close(); };
+            answer.Start();
+            th.Start();
+            while (th.IsAlive) Application.DoEvents();
+            Control.CheckForIllegalCrossThreadCalls = false;
+            Assert.Null(thrown);
+        }
         Assert.Throws<Exception>(() => Core.GetOfficialDownloadUrl(sid, "someone", files[0].Fid));
         Assert.Empty(Core.GetOfficialFiles("gone", out author, out err));
         Assert.Contains("分享不存在", err);
