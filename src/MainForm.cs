@@ -383,8 +383,8 @@ public class MainForm : Form
             for (int i = 0; i < off.Count; i++) if (off[i].Tag.ToLowerInvariant().EndsWith(".zip")) list.Add(off[i]);
         }
         catch (Exception ex) { offErr = Core.Short(ex.Message); }
-        string author3;
-        List<VersionInfo> vers = Core.GetVersions(out author3);
+        string verErr;
+        List<VersionInfo> vers = Core.GetVersions(out verErr);
         for (int i = 0; i < vers.Count; i++)
         {
             PickItem p = new PickItem();
@@ -396,7 +396,7 @@ public class MainForm : Form
             p.Fid = vers[i].Beta ? "beta" : "";
             list.Add(p);
         }
-        if (author3.Length > 0) err = author3;
+        if (verErr.Length > 0) err = verErr;
         if (offErr.Length > 0) err = (err.Length > 0 ? err + "；" : "") + "官方原版列表：" + offErr;
         return list;
     }
