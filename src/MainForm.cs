@@ -546,7 +546,7 @@ public class MainForm : Form
         {
             try
             {
-                string exe2; Core.InstallRuntime(missing, new Report(SetStatus), out exe2); Log(exe2); SetStatus(100, exe2);
+                string msg; Core.InstallRuntime(missing, new Report(SetStatus), out msg); Log(msg); SetStatus(100, msg);
             }
             catch (Exception ex)
             {
@@ -769,8 +769,8 @@ public class MainForm : Form
                 "缺少 .NET Framework", MessageBoxButtons.YesNo);
             if (ans == DialogResult.Yes)
             {
-                string e; Core.InstallRuntime(".NET Framework 4.8", new Report(SetStatus), out e);
-                Log(e);
+                string msg; Core.InstallRuntime(".NET Framework 4.8", new Report(SetStatus), out msg);
+                Log(msg);
             }
         }
         string url = Core.GetOfficialDownloadUrl(sid, author, sel.Fid);
@@ -807,8 +807,8 @@ public class MainForm : Form
             DialogResult ans = AskUI("你选择的版本需要【" + need + "】，但你电脑上还没装。\r\n\r\n现在帮你自动下载安装吗？（微软官方地址，装的时候会弹出系统授权窗口，点“是”就行）\r\n\r\n选“否”会继续安装 PCL，但 PCL 可能打不开。想省事也可以换官方原版（不用装运行库）。", "缺少运行库", MessageBoxButtons.YesNo);
             if (ans == DialogResult.Yes)
             {
-                string e; Core.InstallRuntime(need, new Report(SetStatus), out e);
-                Log(e);
+                string msg; Core.InstallRuntime(need, new Report(SetStatus), out msg);
+                Log(msg);
             }
             else Log("已跳过运行库安装。");
         }
