@@ -262,7 +262,7 @@ public static class Core
     }
 
     // 按名字一层层取 JSON 里的值，取不到为 null
-    static object J(object o, params string[] path)
+    static object JsonAt(object o, params string[] path)
     {
         foreach (string key in path)
         {
@@ -300,7 +300,7 @@ public static class Core
     {
         try
         {
-            string content = J(GetJson(PostUrl, true), "data", "post", "content") as string;
+            string content = JsonAt(GetJson(PostUrl, true), "data", "post", "content") as string;
             Match m = Regex.Match(content ?? "", Regex.Escape(DriveHost) + "/s/([A-Za-z0-9_-]+)");
             if (m.Success) return m.Groups[1].Value;
         }
@@ -312,8 +312,8 @@ public static class Core
     static object DriveData(string url)
     {
         object j = GetJson(url, true);
-        if (Convert.ToInt32(J(j, "code")) != 0) throw new Exception("官方网盘：" + J(j, "msg"));
-        return J(j, "data");
+        if (Convert.ToInt32(JsonAt(j, "code")) != 0) throw new Exception("官方网盘：" + JsonAt(j, "msg"));
+        return JsonAt(j, "data");
     }
 
     public static List<PickItem> GetOfficialFiles(string sid, out string author, out string err)
@@ -324,15 +324,15 @@ public static class Core
         try
         {
             object data = DriveData(DriveHost + "/api/share/" + Uri.EscapeDataString(sid));
-            author = (string)J(data, "owner", "id");
-            OfficialShareAuthor = (string)J(data, "owner", "name") ?? "";
-            foreach (object f in (object[])J(data, "files"))
+            author = (string)JsonAt(data, "owner", "id");
+            OfficialShareAuthor = (string)JsonAt(data, "owner", "name") ?? "";
+            foreach (object f in (object[])JsonAt(data, "files"))
             {
                 PickItem p = new PickItem();
                 p.Official = true;
-                p.Tag = (string)J(f, "name");
-                p.Fid = (string)J(f, "id");
-                p.Size = Convert.ToInt64(J(f, "size"));
+                p.Tag = (string)JsonAt(f, "name");
+                p.Fid = (string)JsonAt(f, "id");
+                p.Size = Convert.ToInt64(JsonAt(f, "size"));
                 p.Note = NetFx48;
                 list.Add(p);
             }
@@ -346,7 +346,7 @@ public static class Core
         try
         {
             object data = DriveData(DriveHost + "/api/share/" + Uri.EscapeDataString(sid) + "/download?fid=" + Uri.EscapeDataString(fid) + "&author=" + Uri.EscapeDataString(author));
-            string url = J(data, "url") as string;
+            string url = JsonAt(data, "url") as string;
             if (string.IsNullOrEmpty(url)) throw new Exception("网盘没有给出下载地址");
             return url;
         }
@@ -426,9 +426,9 @@ public static class Core
             foreach (object r in (object[])GetJson(ReleasesApi, false))
             {
                 VersionInfo v = new VersionInfo();
-                v.Tag = (string)J(r, "tag_name");
-                v.Beta = true.Equals(J(r, "prerelease"));
-                v.Note = RuntimeNote(J(r, "body") as string ?? "");
+                v.Tag = (string)JsonAt(r, "tag_name");
+                v.Beta = true.Equals(JsonAt(r, "prerelease"));
+                v.Note = RuntimeNote(JsonAt(r, "body") as string ?? "");
                 list.Add(v);
             }
             if (list.Count == 0) err = "没有找到任何版本";
@@ -460,10 +460,10 @@ public static class Core
         List<string> list = new List<string>();
         try
         {
-            foreach (object a in (object[])J(GetJson(ReleasesApi + "/tags/" + Uri.EscapeDataString(tag), false), "assets"))
+            foreach (object a in (object[])JsonAt(GetJson(ReleasesApi + "/tags/" + Uri.EscapeDataString(tag), false), "assets"))
             {
-                string name = ((string)J(a, "name")).ToLowerInvariant();
-                if (name.Contains("arm64") == arm64 && (name.EndsWith(".exe") || name.EndsWith(".zip"))) list.Add((string)J(a, "browser_download_url"));
+                string name = ((string)JsonAt(a, "name")).ToLowerInvariant();
+                if (name.Contains("arm64") == arm64 && (name.EndsWith(".exe") || name.EndsWith(".zip"))) list.Add((string)JsonAt(a, "browser_download_url"));
             }
         }
         catch {}
